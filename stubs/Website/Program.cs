@@ -12,6 +12,7 @@ IConfiguration settings = builder.Configuration;
 string code = settings["PairingCode"] ?? "123456";
 string store = Path.GetFullPath(settings["Store"] ?? "received");
 string certFile = Path.GetFullPath(settings["CertFile"] ?? "website-cert.pem");
+long maxUploadBytes = settings.GetValue("MaxUploadBytes", 4_294_967_296L);
 
 using ECDsa key = ECDsa.Create();
 CertificateRequest request = new("CN=localhost", key, HashAlgorithmName.SHA256);
@@ -49,14 +50,14 @@ api.MapGet("/status", (HttpRequest http) => Device(http) is null ? Error("Not pa
     enabled = settings.GetValue("Enabled", true),
     recursive = settings.GetValue("Recursive", true),
     extensions = settings["Extensions"] ?? "*",
-    maxUploadBytes = settings.GetValue("MaxUploadBytes", 4_294_967_296L),
+    maxUploadBytes,
     chunkBytes = settings.GetValue("ChunkBytes", 1_048_576),
     schedule = settings["Schedule"] ?? "converted in the next run",
 }));
 api.MapPost("/transfers", (HttpRequest http, TransferRequest start) =>
 {
     if (Device(http) is not string device) return Error("Not paired.", 401);
-    if (start.Size > settings.GetValue("MaxUploadBytes", 4_294_967_296L)) return Error("The file is over the upload limit.", 413);
+    if (start.Size > maxUploadBytes) return Error("The file is over the upload limit.", 413);
     lock (gate)
     {
         if (finished.Contains(device + "|" + start.Sha256))
