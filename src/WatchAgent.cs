@@ -7,7 +7,7 @@ using Microsoft.Extensions.Hosting;
 
 class WatchAgent : BackgroundService
 {
-    AgentPaths paths;
+    readonly AgentPaths paths;
     readonly Dictionary<string, (Stamp Value, DateTime Since)> stable;
     readonly HttpClient client;
     /// <summary>
