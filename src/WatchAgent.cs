@@ -87,8 +87,7 @@ class WatchAgent : BackgroundService
                 // writing. The stamp is checked again because the file may have changed since
                 // enumeration.
                 if (stream.Length != stamp.Size || File.GetLastWriteTimeUtc(file.FullName).Ticks != stamp.Modified) continue;
-                byte[] hashBytes = await SHA256.HashDataAsync(stream, ct);
-                string hash = Convert.ToHexString(hashBytes).ToLowerInvariant();
+                string hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, ct)).ToLowerInvariant();
                 var start = await Request(m, secret, HttpMethod.Post, "transfers", JsonContent.Create(new { path = relative, size = stamp.Size, sha256 = hash }), ct);
                 // A complete response at start means the server already holds this content, so no
                 // bytes are sent.
